@@ -9,6 +9,7 @@ public sealed class VaultTests : IDisposable
     const string Password = "correct horse battery";
     readonly string root = Path.Combine(Path.GetTempPath(), "vault-tests-" + Guid.NewGuid().ToString("N"));
     string Folder => Path.Combine(root, "vault");
+    LocalRecordingKeyProtector Protector => new(Path.Combine(root, "secret"));
     static readonly DateTimeOffset Noon = new(new DateTime(2026, 3, 10, 12, 0, 0, DateTimeKind.Local));
 
     static Activity Row(string id, DateTimeOffset start, DateTimeOffset end, ActivityKind kind = ActivityKind.Recording, string title = "Inbox") => new(id, "Mail", "mail", title, "Work", start, end, kind);
@@ -136,11 +137,10 @@ public sealed class VaultTests : IDisposable
     [Fact]
     public void ChangePasswordRewrapsTheSameKey()
     {
-        var protector = new LocalRecordingKeyProtector(Path.Combine(root, "secret"));
         using (var vault = Created())
         {
             vault.SaveRecording(Row("a", Noon, Noon.AddMinutes(1)));
-            vault.SetAutomaticRecording(true, protector);
+            vault.SetAutomaticRecording(true, Protector);
             Assert.ThrowsAny<CryptographicException>(() => vault.ChangePassword("wrong password here", "another long password"));
             Assert.Throws<ArgumentException>(() => vault.ChangePassword(Password, "short"));
             vault.ChangePassword(Password, "another long password");
@@ -148,7 +148,7 @@ public sealed class VaultTests : IDisposable
         using (var old = new SqlCipherVault(Folder)) Assert.Throws<VaultAccessException>(() => old.Unlock(Password));
         using (var vault = new SqlCipherVault(Folder))
         {
-            Assert.True(vault.TryStartAutomaticRecording(protector));
+            Assert.True(vault.TryStartAutomaticRecording(Protector));
             vault.Unlock("another long password");
             Assert.Single(vault.LoadDay(Noon.Date));
         }
@@ -157,11 +157,10 @@ public sealed class VaultTests : IDisposable
     [Fact]
     public void AutomaticRecordingStartsWithoutThePassword()
     {
-        var protector = new LocalRecordingKeyProtector(Path.Combine(root, "secret"));
-        using (var vault = Created()) { vault.SetAutomaticRecording(true, protector); Assert.True(vault.AutomaticRecordingEnabled); }
+        using (var vault = Created()) { vault.SetAutomaticRecording(true, Protector); Assert.True(vault.AutomaticRecordingEnabled); }
         using (var recorder = new SqlCipherVault(Folder))
         {
-            Assert.True(recorder.TryStartAutomaticRecording(protector));
+            Assert.True(recorder.TryStartAutomaticRecording(Protector));
             Assert.True(recorder.CanRecord); Assert.False(recorder.IsUnlocked);
             recorder.SaveRecording(Row("a", Noon, Noon.AddMinutes(1)));
             Assert.Throws<InvalidOperationException>(() => recorder.LoadDay(Noon.Date));
@@ -173,17 +172,16 @@ public sealed class VaultTests : IDisposable
     [Fact]
     public void AutomaticRecordingRefusesForeignKeyFileBadProtectorAndTurnedOff()
     {
-        var protector = new LocalRecordingKeyProtector(Path.Combine(root, "secret"));
         var other = Path.Combine(root, "other");
-        using (var vault = Created()) vault.SetAutomaticRecording(true, protector);
-        using (var vault = new SqlCipherVault(other)) { vault.Create(Password); vault.SetAutomaticRecording(true, protector); }
+        using (var vault = Created()) vault.SetAutomaticRecording(true, Protector);
+        using (var vault = new SqlCipherVault(other)) { vault.Create(Password); vault.SetAutomaticRecording(true, Protector); }
         var keyFile = Path.Combine(Folder, "recording-key.json");
         var own = File.ReadAllText(keyFile);
         File.Copy(Path.Combine(other, "recording-key.json"), keyFile, true);
-        using (var vault = new SqlCipherVault(Folder)) Assert.False(vault.TryStartAutomaticRecording(protector));
+        using (var vault = new SqlCipherVault(Folder)) Assert.False(vault.TryStartAutomaticRecording(Protector));
         File.WriteAllText(keyFile, own);
         using (var vault = new SqlCipherVault(Folder)) Assert.False(vault.TryStartAutomaticRecording(new LocalRecordingKeyProtector(Path.Combine(root, "another-user"))));
-        using (var vault = new SqlCipherVault(Folder)) { vault.Unlock(Password); vault.SetAutomaticRecording(false, protector); Assert.False(vault.AutomaticRecordingEnabled); }
-        using (var vault = new SqlCipherVault(Folder)) Assert.False(vault.TryStartAutomaticRecording(protector));
+        using (var vault = new SqlCipherVault(Folder)) { vault.Unlock(Password); vault.SetAutomaticRecording(false, Protector); Assert.False(vault.AutomaticRecordingEnabled); }
+        using (var vault = new SqlCipherVault(Folder)) Assert.False(vault.TryStartAutomaticRecording(Protector));
     }
 }
