@@ -136,7 +136,7 @@ PRAGMA user_version=1;
                 // opened on the temp folder and is already disposed.
                 Directory.Move(temp, Folder); connection = Open(DatabasePath, databaseKey, false); key = databaseKey; vaultId = id; unlocked = true;
             }
-            catch { CryptographicOperations.ZeroMemory(databaseKey); throw; }
+            catch { CryptographicOperations.ZeroMemory(databaseKey); if (Directory.Exists(temp)) Directory.Delete(temp, true); throw; }
         }
     }
 
