@@ -281,11 +281,10 @@ PRAGMA user_version=1;
                 // The current password must unwrap the key in use, so a header swapped on disk
                 // cannot be rewrapped under a new password.
                 if(!CryptographicOperations.FixedTimeEquals(candidate,key!)) throw new VaultAccessException();
-                var newHeader=PasswordEnvelope.Wrap(newPassword,key!,vaultId!);
                 var temporary=Path.Combine(Folder,".password-"+Guid.NewGuid().ToString("N")+".tmp");
                 // Only the header changes; the database key stays the same, so the data is not
                 // re-encrypted and an existing recording key file stays valid.
-                newHeader.WriteNew(temporary); File.Move(temporary,HeaderPath,true);
+                PasswordEnvelope.Wrap(newPassword,key!,vaultId!).WriteNew(temporary); File.Move(temporary,HeaderPath,true);
             }
             finally { CryptographicOperations.ZeroMemory(candidate); }
         }
